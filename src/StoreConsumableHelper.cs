@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
 using Windows.Services.Store;
 using Windows.Storage;
-using Windows.Storage.Streams;
 using Windows.ApplicationModel;
 using System.Text.RegularExpressions;
 using System.Net;
@@ -354,5 +354,13 @@ namespace ECommStoreHelperCS
                 // RequestRateAndReviewAppAsync can throw an exception for network connection error, etc
             }
         }
+    }
+
+    [ComImport]
+    [Guid("3E68D4BD-7135-4D10-8018-9FB6D9F33FA1")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IInitializeWithWindow
+    {
+        void Initialize(IntPtr hwnd);
     }
 }

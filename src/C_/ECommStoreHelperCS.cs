@@ -51,4 +51,26 @@ namespace ECommStoreHelperCS
 		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 33)]
 		public string szAppSecret;
 	};
+
+	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+	public struct ECommLicense
+	{
+		public ECommLicenseType licType;
+		public ECommLicenseStatus status;
+	};
+
+	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+	public struct TrackInfo
+	{
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+		public string szAppContext;
+		[MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)]
+		public string szAppVersion;
+		public long nDaysSinceFirstLaunch;
+		public long nDaysSinceLastLaunch;
+		public long nTotalLaunchCount;
+		public long nTotalDays;
+		public long nTrialDaysLeft;
+		public long nDaysInCurrentState;
+	};
 }

@@ -11,7 +11,6 @@ using Windows.ApplicationModel;
 using Windows.Foundation;
 using Windows.Services.Store;
 using Windows.Storage;
-using Windows.UI.Xaml.Controls;
 
 namespace ECommStoreHelperCS
 {
