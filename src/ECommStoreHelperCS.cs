@@ -12,9 +12,9 @@ namespace ECommStoreHelperCS
     public class ECommStoreHelperCS
     {
         [return: MarshalAs(UnmanagedType.I4)]
-        public static int Purchase(Int32 index, IntPtr hand)
+        public static int Purchase(Int32 index, IntPtr hwnd)
         {
-            var operation = LicenseChecker.Purchase(index, hand);
+            var operation = LicenseChecker.Purchase(index, hwnd);
             WaitWithMsgPump(operation);
             return (int)operation.Result;
         }

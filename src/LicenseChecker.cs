@@ -233,16 +233,16 @@ namespace ECommStoreHelperCS
             requestErrorCode = code;
         }
 
-        public async static Task<StorePurchaseStatus> Purchase(int index, IntPtr hand)
+        public async static Task<StorePurchaseStatus> Purchase(int index, IntPtr hwnd)
         {
             try
             {
                 StoreProduct product = store.productList[index];
-                StorePurchaseResult purchaseResult = await store.PurchaseConsumable(product.StoreId, hand);
+                StorePurchaseResult purchaseResult = await store.PurchaseConsumable(product.StoreId, hwnd);
                 PrepareCheckData();
                 if (purchaseResult.Status == StorePurchaseStatus.Succeeded || purchaseResult.Status == StorePurchaseStatus.AlreadyPurchased)
                 {
-                    int countTotal = Environment.TickCount;
+                    int startTickCount = Environment.TickCount;
                     do
                     {
                         // when try to get license from web, use 30s time-out
@@ -254,7 +254,7 @@ namespace ECommStoreHelperCS
                         {
                             // Do nothing
                         }
-                    } while (checkResult.status == ECommLicenseStatus.kECLS_Unknown && Environment.TickCount < countTotal + 30000);
+                    } while (checkResult.status == ECommLicenseStatus.kECLS_Unknown && Environment.TickCount < startTickCount + 30000);
                 }
                 return purchaseResult.Status;
             }
@@ -365,7 +365,7 @@ namespace ECommStoreHelperCS
             string valuePeriodUnit = "Week";
             string valuePeriod = "0";
 
-            string promotionJsonUnite = "\t{{\t\t\t\t\t\t\t\t\t\t\t\t\"NeedSubscription\" : {0},\t\t\t\t\t\"Trial\" : {{\t\t\t\t\t\t\t\t\t\"TrialPeriodUnit\" : \"{1}\",\t\t\t\t\"TrialPeriod\" : {2}\t\t\t\t\t}}\t\t\t\t\t\t\t\t\t\t}}\t\t\t\t\t\t\t\t\t\t";
+            string btnTitleJsonFormat = "\t{{\t\t\t\t\t\t\t\t\t\t\t\t\"NeedSubscription\" : {0},\t\t\t\t\t\"Trial\" : {{\t\t\t\t\t\t\t\t\t\"TrialPeriodUnit\" : \"{1}\",\t\t\t\t\"TrialPeriod\" : {2}\t\t\t\t\t}}\t\t\t\t\t\t\t\t\t\t}}\t\t\t\t\t\t\t\t\t\t";
 
             if (checkResult.status == ECommLicenseStatus.kECLS_Unknown)
             {
@@ -383,7 +383,7 @@ namespace ECommStoreHelperCS
                     valuePeriod = Convert.ToString(storeInfo.TrialPeriod);
                 }
             }
-            return String.Format(promotionJsonUnite, needSubscriptionValue, valuePeriodUnit, valuePeriod);
+            return String.Format(btnTitleJsonFormat, needSubscriptionValue, valuePeriodUnit, valuePeriod);
         }
 
         public static void RecordFirstTimeOpenApplication()
@@ -405,15 +405,15 @@ namespace ECommStoreHelperCS
                 {
                     DateTimeOffset checkPoint = DateTimeOffset.UtcNow;
                     DateTimeOffset? firstOpenTime = localData.Values["FirstTimeOpenApplication"] as DateTimeOffset?;
-                    long promptAfterdays = (long)store.ratingsAfterInitialAcquisition;
+                    long promptAfterDays = (long)store.ratingsAfterInitialAcquisition;
                     var lastCancelReviews = localData.Values["LastCancelReviewsDate"] as DateTimeOffset?;
                     if (lastCancelReviews.HasValue)
                     {
                         firstOpenTime = lastCancelReviews;
-                        promptAfterdays = (long)store.repromptAfterUserCancel;
+                        promptAfterDays = (long)store.repromptAfterUserCancel;
                     }
                     var interval = checkPoint - firstOpenTime.Value;
-                    if ((long)interval.TotalDays >= promptAfterdays && Windows.Foundation.Metadata.ApiInformation.IsMethodPresent("Windows.Services.Store.StoreContext", "RequestRateAndReviewAppAsync"))
+                    if ((long)interval.TotalDays >= promptAfterDays && Windows.Foundation.Metadata.ApiInformation.IsMethodPresent("Windows.Services.Store.StoreContext", "RequestRateAndReviewAppAsync"))
                     {
                         await store.InvokeProductReviewAsync();
                     }

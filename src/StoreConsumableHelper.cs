@@ -86,9 +86,9 @@ namespace ECommStoreHelperCS
                     foreach (KeyValuePair<string, StoreLicense> item in appLicense.AddOnLicenses)
                     {
                         StoreLicense license = item.Value;
-                        string theProductId = "\"productId\":\"([a-zA-Z0-9]+)\",";
-                        var matchs = Regex.Match(license.ExtendedJsonData, theProductId, RegexOptions.IgnoreCase);
-                        string innerId = matchs.Groups[1].Value;
+                        string productIdPattern = "\"productId\":\"([a-zA-Z0-9]+)\",";
+                        var match = Regex.Match(license.ExtendedJsonData, productIdPattern, RegexOptions.IgnoreCase);
+                        string innerId = match.Groups[1].Value;
                         if (productIds.Contains(innerId))
                         {
                             addOnLicenseList.Add(license);
@@ -212,9 +212,9 @@ namespace ECommStoreHelperCS
             
             return true;
         }
-        public async Task<StorePurchaseResult> PurchaseConsumable(string productId, IntPtr hand)
+        public async Task<StorePurchaseResult> PurchaseConsumable(string productId, IntPtr hwnd)
         {
-            ((IInitializeWithWindow)(object)storeContext).Initialize(hand);
+            ((IInitializeWithWindow)(object)storeContext).Initialize(hwnd);
             var result = await storeContext.RequestPurchaseAsync(productId);
             if (result.ExtendedError != null)
             {
@@ -248,9 +248,9 @@ namespace ECommStoreHelperCS
             }
 
             String theJsonRegex = "{\"OldAppProductIds\":\\[(?<oldId>(\"([\\d\\w]+)\",?)*)\\],\"NewAppProductIds\":\\[(?<newId>(\"([\\d\\w]+)\",?)*)\\]}";
-            var matchs = Regex.Match(jsonStr, theJsonRegex, RegexOptions.IgnoreCase);
-            string newProductIds = matchs.Groups["newId"].Value.Replace("\"", "");
-            string oldProductIds = matchs.Groups["oldId"].Value.Replace("\"", "");
+            var match = Regex.Match(jsonStr, theJsonRegex, RegexOptions.IgnoreCase);
+            string newProductIds = match.Groups["newId"].Value.Replace("\"", "");
+            string oldProductIds = match.Groups["oldId"].Value.Replace("\"", "");
 
             productIds.Clear();
             productIds.AddRange(newProductIds.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
@@ -317,8 +317,8 @@ namespace ECommStoreHelperCS
         public string GetStringValueFromJson(string jsonStr, string key)
         {
             string theKeyRegex = "\"" + key + "\":(?<value>([\\w]+))";
-            var matchs = Regex.Match(jsonStr, theKeyRegex, RegexOptions.IgnoreCase);
-            return matchs.Groups["value"].Value;
+            var match = Regex.Match(jsonStr, theKeyRegex, RegexOptions.IgnoreCase);
+            return match.Groups["value"].Value;
         }
 
         public async Task InvokeProductReviewAsync()
