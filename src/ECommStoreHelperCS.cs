@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ECommStoreHelperCS;
 using Windows.Services.Store;
 using System.Runtime.InteropServices;
 using System.Threading;

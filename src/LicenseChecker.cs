@@ -6,7 +6,6 @@ using System.Runtime.Serialization.Json;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using ECommStoreHelperCS;
 using Windows.ApplicationModel;
 using Windows.Foundation;
 using Windows.Services.Store;
@@ -400,17 +399,17 @@ namespace ECommStoreHelperCS
             {
                 await store.RequestRatingsSettings();
                 long? promptCount = localData.Values["RatingPromptCount"] as long?;
-                long localPromptCount = promptCount.HasValue ? promptCount.GetValueOrDefault() : 0;
-                if (store.isSupportRatingsInApp && (long)localPromptCount < store.ratingPromptCount)
+                long localPromptCount = promptCount ?? 0;
+                if (store.isSupportRatingsInApp && localPromptCount < store.ratingPromptCount)
                 {
                     DateTimeOffset checkPoint = DateTimeOffset.UtcNow;
                     DateTimeOffset? firstOpenTime = localData.Values["FirstTimeOpenApplication"] as DateTimeOffset?;
-                    long promptAfterDays = (long)store.ratingsAfterInitialAcquisition;
+                    long promptAfterDays = store.ratingsAfterInitialAcquisition;
                     var lastCancelReviews = localData.Values["LastCancelReviewsDate"] as DateTimeOffset?;
                     if (lastCancelReviews.HasValue)
                     {
                         firstOpenTime = lastCancelReviews;
-                        promptAfterDays = (long)store.repromptAfterUserCancel;
+                        promptAfterDays = store.repromptAfterUserCancel;
                     }
                     var interval = checkPoint - firstOpenTime.Value;
                     if ((long)interval.TotalDays >= promptAfterDays && Windows.Foundation.Metadata.ApiInformation.IsMethodPresent("Windows.Services.Store.StoreContext", "RequestRateAndReviewAppAsync"))

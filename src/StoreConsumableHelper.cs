@@ -270,10 +270,9 @@ namespace ECommStoreHelperCS
 
             try
             {
-                string source = webConfigUrl;
                 WebClient webClient = new WebClient();
-                string configJsonStr = await webClient.DownloadStringTaskAsync(source);
-                return configJsonStr.Replace(" ", "").Replace("\n", "").Replace("\t", "").Replace("\r", ""); ;
+                string configJsonStr = await webClient.DownloadStringTaskAsync(webConfigUrl);
+                return configJsonStr.Replace(" ", "").Replace("\n", "").Replace("\t", "").Replace("\r", "");
             }
             catch
             {
