@@ -203,13 +203,13 @@ namespace ECommStoreHelperCS
                 }
                 catch
                 {
-                    SetRequestErrorCode(2);
+                    SetRequestErrorCode((int)ECommStoreResult.kECommStoreErrorNetwork);
                     return promotionInfo;
                 }
 
                 if (store.productList.Count == 0)
                 {
-                    SetRequestErrorCode(-1);
+                    SetRequestErrorCode((int)ECommStoreResult.kECommStoreErrorUnknown);
                     return promotionInfo;
                 }
             }
